@@ -54,7 +54,7 @@ namespace SyreDor
             gpu.SelectedIndex = cfg.Gpu == "auto" ? 0 : 1;
             Root.Children.Add(gpu);
 
-            var setup = new Button { Content = L.T("set_setupAgain"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 0) };
+            var setup = new Button { Content = L.T("su_btn"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 0) };
             setup.Click += (s, e) => { WantSetup = true; DialogResult = false; };
             Root.Children.Add(setup);
 

@@ -587,7 +587,7 @@ namespace SyreDor
             var hv = Core.Host.HypervisorPresent();
             var sb = new System.Text.StringBuilder();
             sb.AppendLine(Core.L.T("d_cpu") + ": " + Core.Host.CpuName());
-            sb.AppendLine(Core.L.T("d_hv") + ": " + (hv == true ? Core.L.T("on") : hv == false ? Core.L.T("d_hvOff") : Core.L.T("d_unknown")));
+            sb.AppendLine(Core.L.T("d_hv") + ": " + (hv == true ? Core.L.T("d_hvOn") : hv == false ? Core.L.T("d_hvOff") : Core.L.T("d_unknown")));
             sb.AppendLine(Core.L.F("d_ram", m.FreeMB, m.TotalMB));
             sb.AppendLine(Core.L.F("d_commit", m.CommitFreeMB, m.CommitLimitMB));
             sb.AppendLine(Core.L.F("d_disk", Core.Host.DriveFreeMB(cfg.AvdHome)));
