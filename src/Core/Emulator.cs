@@ -139,7 +139,7 @@ namespace SyreDor.Core
                 "image.sysdir.1=" + image.Rel, "abi.type=" + image.Abi, "hw.cpu.arch=" + arch, "tag.id=" + image.Tag,
                 "hw.ramSize=" + ramMB, "hw.cpu.ncore=" + cores,
                 "hw.lcd.width=" + width, "hw.lcd.height=" + height, "hw.lcd.density=" + dpi,
-                "disk.dataPartition.size=" + dataGB + "G", "hw.keyboard=yes", "PlayStore.enabled=false"
+                "disk.dataPartition.size=" + dataGB + "G"
             });
             File.WriteAllLines(Path.Combine(avdHome, name + ".ini"), new[]
             {
