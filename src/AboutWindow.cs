@@ -62,7 +62,7 @@ namespace SyreDor
             var h = new Hyperlink(new Run(text + " — " + url.Replace("https://", ""))) { NavigateUri = new Uri(url) };
             h.Click += (s, e) =>
             {
-                try { Process.Start(url); }
+                try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
                 catch { }
             };
             Root.Children.Add(new TextBlock { Inlines = { h }, Margin = new Thickness(0, 4, 0, 0) });

@@ -515,7 +515,7 @@ namespace SyreDor
                 await adb.Shell(serial, "screencap -p /sdcard/.syredor_shot.png");
                 var r = await adb.Pull(serial, "/sdcard/.syredor_shot.png", local, Pct, null, ct);
                 await adb.Shell(serial, "rm -f /sdcard/.syredor_shot.png");
-                if (r.Ok && System.IO.File.Exists(local)) { Status(Core.L.F("shotSaved", local)); Process.Start(local); }
+                if (r.Ok && System.IO.File.Exists(local)) { Status(Core.L.F("shotSaved", local)); Process.Start(new ProcessStartInfo(local) { UseShellExecute = true }); }
                 else { Status(Core.L.T("failed")); Log("screenshot: " + r.Output); }
             });
         }

@@ -116,7 +116,7 @@ namespace SyreDor.Core
             var list = new List<RemoteEntry>();
             // 末尾保证有一个 /：对符号链接目录 ls 会列出它指向的内容，不加就变成列出链接自身
             string dir = path.TrimEnd('/') + "/";
-            var r = await Shell(serial, "ls -la " + RQ(dir) + " 2>&1", 20000);
+            var r = await Shell(serial, "ls -laL " + RQ(dir) + " 2>&1", 20000);
             string err = null;
             foreach (string raw in r.Output.Split('\n'))
             {
@@ -130,7 +130,7 @@ namespace SyreDor.Core
                 }
                 string kind = m.Groups[1].Value;
                 string name = m.Groups[5].Value;
-                // For a symlink, ls prints "name -> target"; only the name part is kept.
+                // For a symlink that -L cannot follow, ls prints "name -> target"; only the name part is kept.
                 if (kind == "l")
                 {
                     int arrow = name.IndexOf(" -> ", StringComparison.Ordinal);

@@ -82,6 +82,7 @@ public static class Proc
         {
             var r = new ProcResult();
             var sb = new StringBuilder();
+            object sync = new();
             var psi = new ProcessStartInfo(exe, args)
             {
                 UseShellExecute = false,
@@ -99,7 +100,6 @@ public static class Proc
             {
                 using var p = new Process { StartInfo = psi };
                 p.Start();
-                object sync = new();
                 // Reads raw character blocks instead of ReadLine so that output split by bare
                 // carriage returns, as progress lines often are, reaches onChunk as it changes.
                 // Empty lines are dropped, so the collected output never contains blank lines and
@@ -171,7 +171,7 @@ public static class Proc
                 r.Code = -1;
                 sb.AppendLine(ex.Message);
             }
-            r.Output = sb.ToString();
+            lock (sync) r.Output = sb.ToString();
             return r;
         });
     }
