@@ -125,12 +125,12 @@ namespace SyreDor
         /// <summary>
         /// Trailing backslashes are removed so the same folder always gives the same root string.
         /// </summary>
-        private string Root_ { get { return folder.Text.Trim().TrimEnd('\\'); } }
+        private string ChosenRoot { get { return folder.Text.Trim().TrimEnd('\\'); } }
 
         private List<SdkPackage> Missing()
         {
             if (cat == null) return new List<SdkPackage>();
-            return cat.Packages.Where(p => !SdkInstaller.Installed(Root_, p)).ToList();
+            return cat.Packages.Where(p => !SdkInstaller.Installed(ChosenRoot, p)).ToList();
         }
 
         /// <summary>真上去要用的空间：解压之后临时文件还在，镜像展开膨胀近 6.5 倍。</summary>
@@ -175,7 +175,7 @@ namespace SyreDor
 
         private async void Go_Click(object sender, RoutedEventArgs e)
         {
-            string root = Root_;
+            string root = ChosenRoot;
             // Needs at least a rooted path like C:\x; a bare drive letter or a relative path is
             // rejected.
             if (root.Length < 3 || !Path.IsPathRooted(root)) { Warn(L.T("badName")); return; }
