@@ -61,7 +61,7 @@ namespace SyreDor
                 int[] res = Screens[scr.SelectedIndex];
                 try
                 {
-                    Emulator.Create(cfg.AvdHome, nm, picked, 1536, 2, res[0], res[1], res[2], g);
+                    Emulator.Create(cfg.AvdHome, nm, picked, Profile.Get("lite").RamMB, Profile.Get("lite").Cores, res[0], res[1], res[2], g);
                     DialogResult = true;
                 }
                 catch (Exception e) { Warn(e.Message); }

@@ -238,7 +238,7 @@ namespace SyreDor
                     {
                         // Uses the same RAM and core values as the "lite" profile. A failure here
                         // is ignored because the components are already installed.
-                        try { Emulator.Create(cfg.AvdHome, "QF_Lite", img, 1536, 2, 480, 800, 240, 6); }
+                        try { Emulator.Create(cfg.AvdHome, "QF_Lite", img, Profile.Get("lite").RamMB, Profile.Get("lite").Cores, 480, 800, 240, 6); }
                         catch { }
                     }
                 }
