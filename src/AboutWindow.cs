@@ -49,12 +49,11 @@ namespace SyreDor
                 Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Muted"],
                 Margin = new Thickness(0, 14, 0, 0)
             });
-            var ok = new Button
+            Root.Children.Add(new Button
             {
                 Content = L.T("ok"), IsCancel = true, IsDefault = true, MinWidth = 90,
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 14, 0, 0)
-            };
-            Root.Children.Add(ok);
+            });
         }
 
         private void Link(string text, string url)
